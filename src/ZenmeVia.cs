@@ -12,7 +12,7 @@ using System.Windows.Forms;
 // Identitat estable per computador. Si es torna a instal.lar, el mateix PC
 // recupera la mateixa identitat i no surt duplicat a la consola d'Administració.
 static class ClientBootstrap {
-    public const string Server = "https://support.example:9443";
+    public static readonly string Server = Environment.GetEnvironmentVariable("IXVILIA_SERVER") ?? "https://support.example:9443";
     /// <summary>
     /// The identity lives under the per-user local application data folder, so each Windows account
     /// on the PC keeps its own device identity.
