@@ -144,22 +144,22 @@ public class StubServer {
         switch (route) {
         case "/agent/file/ready":
             Expect(job, "pendent");
-            if (!toClient) {
+            job.State = "transferint";
+            if (toClient) {
+                Advance(transfer);
+            } else {
                 job.Name = request.Name;
                 job.Length = request.Length;
                 job.Sha256 = request.Sha256;
                 job.Position = 0;
-            }
-            job.State = "transferint";
-            if (toClient) {
-                Advance(transfer);
-            } else if (job.Length == 0) {
-                Finish(transfer);
+                if (job.Length == 0) {
+                    Finish(transfer);
+                }
             }
             break;
         case "/agent/file/ack":
             Expect(job, "transferint");
-            if (!toClient || job.Data == null || request.Sha256 != job.ChunkHash || request.Offset != job.ChunkOffset + Convert.FromBase64String(job.Data).Length) {
+            if (!toClient || job.Data == null || request.Sha256 != job.ChunkHash || request.Offset != job.ChunkOffset + Math.Min(ChunkSize, job.Length - job.ChunkOffset)) {
                 throw new HttpException(409, "Confirmació incorrecta");
             }
             transfer.Acked = request.Offset;
