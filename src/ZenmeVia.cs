@@ -225,8 +225,8 @@ internal sealed class ClientBrowser {
         // The next allowed time is set before the request, so a failed poll also waits 750 ms.
         next = DateTime.UtcNow.AddMilliseconds(750);
         try {
-            string selected = await System.Threading.Tasks.Task.Run(() => post("/agent/fs/poll", new RequestData { Session = session }));
-            var job = Codec.Json.Deserialize<FsReply>(selected);
+            string json = await System.Threading.Tasks.Task.Run(() => post("/agent/fs/poll", new RequestData { Session = session }));
+            var job = Codec.Json.Deserialize<FsReply>(json);
             // Consent is checked again after each network or disk step, so withdrawing it
             // mid-request stops before anything is listed or sent back.
             if (job == null || !allowed(session)) {
